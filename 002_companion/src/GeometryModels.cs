@@ -62,6 +62,31 @@ namespace CYVERIA.CorelPlugin
         public string HostVersion { get; set; }
     }
 
+    public enum ProjectMode
+    {
+        Box,
+        Neon
+    }
+
+    public enum IssueSeverity
+    {
+        Error,
+        Warning,
+        Info
+    }
+
+    public sealed class GeometryPoint
+    {
+        public double X { get; set; }
+        public double Y { get; set; }
+
+        public GeometryPoint(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+
     public sealed class GeometryBounds
     {
         public double MinX { get; set; }

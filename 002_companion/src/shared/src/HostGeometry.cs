@@ -41,6 +41,12 @@ namespace CYVERIA.Shared
         }
     }
 
+    public sealed class HostPointSnapshot
+    {
+        public double X { get; set; }
+        public double Y { get; set; }
+    }
+
     public static class UnitConverter
     {
         public static double ToMillimeters(double value, string unit)
