@@ -70,9 +70,7 @@ public sealed class CompanionJobTests(CompanionFixture companion)
         var (before, _) = await companion.SendAsync(HttpMethod.Get, "/v1/account");
         Assert.Equal(HttpStatusCode.Unauthorized, before);
 
-        var (accepted, start) = await companion.SendAsync(HttpMethod.Post, "/v1/auth/start", new { host = "illustrator", platform = "linux", arch = "x64" });
-        Assert.Equal(HttpStatusCode.Accepted, accepted);
-        await CompanionFixture.WaitUntilAsync(() => companion.BrowserLog().Contains(start.GetProperty("authorizationUri").GetString()));
+        await companion.SignInAsync();
         var (after, account) = await companion.SendAsync(HttpMethod.Get, "/v1/account");
         Assert.Equal(HttpStatusCode.OK, after);
         Assert.Equal(("free", "free", false), (account.GetProperty("tier").GetString(), account.GetProperty("state").GetString(), account.GetProperty("pluginAllowed").GetBoolean()));
