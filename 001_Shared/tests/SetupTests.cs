@@ -36,7 +36,7 @@ namespace CYVERIA.Illustrator.Setup.Tests
 
         public void Dispose()
         {
-            Run("pkill", "-f CYVERIA.Companion.exe");
+            Run("pkill", "-f \"" + Path.Combine(_home, "CYVERIA.Companion.exe") + "\"");
             Environment.CurrentDirectory = _previousDirectory;
             Directory.Delete(_root, true);
         }

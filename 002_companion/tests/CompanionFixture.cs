@@ -14,6 +14,7 @@ public sealed class CompanionFixture : IDisposable
     private readonly Process _service;
     private readonly Process _companion;
     private readonly HttpClient _http = new() { BaseAddress = new Uri("http://127.0.0.1:39483") };
+    private readonly string _serviceUrl;
 
     public CompanionFixture()
     {
@@ -23,6 +24,7 @@ public sealed class CompanionFixture : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        _serviceUrl = "http://127.0.0.1:" + port;
         _service = Start("cyveria-service.dll", port.ToString());
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "browser"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
@@ -62,6 +64,15 @@ public sealed class CompanionFixture : IDisposable
         Assert.Equal(HttpStatusCode.Accepted, status);
         await WaitUntilAsync(() => BrowserLog().Contains(start.GetProperty("authorizationUri").GetString()));
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, "/v1/account")).Status);
+    }
+
+    // The test's own call on the web-service stand-in that makes the signed-in account PRO.
+    public async Task MakeProAsync()
+    {
+        using var grant = JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(Home, "grant.json", SearchOption.AllDirectories).Single()));
+        using var request = new HttpRequestMessage(HttpMethod.Post, _serviceUrl + "/test/pro");
+        request.Headers.Authorization = new("Bearer", grant.RootElement.GetProperty("accessToken").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.SendAsync(request)).StatusCode);
     }
 
     public static async Task WaitUntilAsync(Func<bool> condition, int seconds = 20)

@@ -77,13 +77,23 @@ public sealed class CompanionJobTests(CompanionFixture companion)
     }
 
     [Fact]
-    public async Task OpenSendsCleanDesignsOnly()
+    public async Task OpenSendsCleanSanitizedDesignsOfProAccountsOnly()
     {
+        const string unsafeDesign = "<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 100 80'><script>alert(1)</script><rect onclick='alert(2)' x='10' y='10' width='50' height='40'/></svg>";
         await companion.SignInAsync();
-        var (status, opened) = await companion.SendAsync(HttpMethod.Post, "/v1/open", Design(Clean, openBrowser: true));
+        var browsed = companion.BrowserLog().Length;
+        var (unpaid, refused) = await companion.SendAsync(HttpMethod.Post, "/v1/open", Design(unsafeDesign, openBrowser: true));
+        Assert.Equal((HttpStatusCode.BadRequest, "PRO_REQUIRED"), (unpaid, refused.GetProperty("error").GetString()));
+        Assert.Equal(browsed, companion.BrowserLog().Length);
+
+        await companion.MakeProAsync();
+        var (status, opened) = await companion.SendAsync(HttpMethod.Post, "/v1/open", Design(unsafeDesign, openBrowser: true));
         Assert.Equal(HttpStatusCode.OK, status);
         var importUrl = opened.GetProperty("import").GetProperty("importUrl").GetString()!;
-        Assert.Equal(Clean, await new HttpClient().GetStringAsync(importUrl));
+        var sent = await new HttpClient().GetStringAsync(importUrl);
+        Assert.DoesNotContain("script", sent);
+        Assert.DoesNotContain("onclick", sent);
+        Assert.Contains("width=\"100mm\"", sent);
         await CompanionFixture.WaitUntilAsync(() => companion.BrowserLog().Contains(importUrl));
 
         var (blocked, error) = await companion.SendAsync(HttpMethod.Post, "/v1/open", Design(OpenPath));
@@ -120,9 +130,16 @@ public sealed class CompanionJobTests(CompanionFixture companion)
         var ellipses = (await File.ReadAllLinesAsync(marks)).Where(line => line.Contains("CreateEllipse2")).ToArray();
         Assert.Equal(["try{layer.CreateEllipse2(70,10,2,2);}catch(e){}", "try{layer.CreateEllipse2(90,10,2,2);}catch(e){}"], ellipses);
 
-        var opened = companion.BrowserLog().Length;
+        var browsed = companion.BrowserLog().Length;
         await File.WriteAllTextAsync(Path.Combine(bridge, "inbox", "cyveria-box-2.svg"), Clean);
-        await CompanionFixture.WaitUntilAsync(() => companion.BrowserLog().Skip(opened).Any(url => url.Contains("/imports/")), 30);
-        Assert.Contains(companion.BrowserLog().Skip(opened), url => url.Contains("/authorize/"));
+        await CompanionFixture.WaitUntilAsync(() => Directory.GetFiles(companion.Home, "grant.json", SearchOption.AllDirectories).Length == 1, 30);
+        Assert.Contains(companion.BrowserLog().Skip(browsed), url => url.Contains("/authorize/"));
+        var log = Path.Combine(companion.Home, "Library", "Logs", "CYVERIA", "companion.log");
+        await CompanionFixture.WaitUntilAsync(() => File.Exists(log) && File.ReadAllText(log).Contains("corel-watch error=InvalidOperationException"));
+        Assert.DoesNotContain(companion.BrowserLog().Skip(browsed), url => url.Contains("/imports/"));
+
+        await companion.MakeProAsync();
+        await File.WriteAllTextAsync(Path.Combine(bridge, "inbox", "cyveria-box-3.svg"), Clean);
+        await CompanionFixture.WaitUntilAsync(() => companion.BrowserLog().Skip(browsed).Any(url => url.Contains("/imports/")));
     }
 }

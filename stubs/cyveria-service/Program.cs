@@ -1,7 +1,8 @@
 // Stand-in for the CYVERIA web service: the sign-in, account and import calls that the
 // companion makes, kept in memory. Usage: cyveria-service PORT (binds 127.0.0.1:PORT).
 // Visiting /authorize/{requestId} is the user confirming the sign-in in the browser.
-// The account is always the unpaid one (tier and state "free", pluginAllowed false).
+// Every sign-in's account is the unpaid one (tier and state "free", pluginAllowed false), and
+// stays so unless a test calls POST /test/pro with that sign-in's token: then it is PRO.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -35,18 +36,31 @@ app.MapPost("/v1/auth/token", (JsonElement body) =>
     if (!confirmed) return Results.Json(new { error = "AUTHORIZATION_PENDING" }, statusCode: 428);
     requests.TryRemove(requestId, out _);
     var accessToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-    tokens[accessToken] = true;
+    tokens[accessToken] = false;
     return Results.Json(new { accessToken, refreshToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)), expiresInSeconds = 3600 });
 });
-app.MapGet("/v1/account", (HttpRequest request) => Token(request) == null ? Unauthorized() : Results.Json(new
+app.MapGet("/v1/account", (HttpRequest request) =>
 {
-    name = "CYVERIA user",
-    email = "user@cyveria.test",
-    tier = "free",
-    state = "free",
-    pluginAllowed = false,
-    plansUrl = Origin(request) + "/plans"
-}));
+    var token = Token(request);
+    if (token == null) return Unauthorized();
+    var pro = tokens[token];
+    return Results.Json(new
+    {
+        name = "CYVERIA user",
+        email = "user@cyveria.test",
+        tier = pro ? "pro" : "free",
+        state = pro ? "active" : "free",
+        pluginAllowed = pro,
+        plansUrl = Origin(request) + "/plans"
+    });
+});
+app.MapPost("/test/pro", (HttpRequest request) =>
+{
+    var token = Token(request);
+    if (token == null) return Unauthorized();
+    tokens[token] = true;
+    return Results.NoContent();
+});
 app.MapPost("/v1/imports", (HttpRequest request, JsonElement body) =>
 {
     if (Token(request) == null) return Unauthorized();

@@ -52,13 +52,16 @@ internal sealed class CompanionService
         userAgent = PluginVersion.UserAgent
     };
 
-    public PreflightAnswer Analyze(PreflightRequest request)
+    public PreflightAnswer Analyze(PreflightRequest request) => Analyze(request, out _);
+
+    private PreflightAnswer Analyze(PreflightRequest request, out string sanitizedSvg)
     {
         var path = Path.Combine(Path.GetTempPath(), "cyveria-" + Guid.NewGuid().ToString("N") + ".svg");
         try
         {
             File.WriteAllText(path, request.Svg ?? "", new UTF8Encoding(false));
             SvgProcessor.NormalizeAndSanitize(path, request.WidthMm, request.HeightMm, request.Host);
+            sanitizedSvg = File.ReadAllText(path);
             var mode = request.Mode == "neon-flex" ? ProjectMode.Neon : ProjectMode.Box;
             var selection = new SelectionSnapshot { Count = 1, WidthMm = request.WidthMm, HeightMm = request.HeightMm, DocumentFileName = request.FileName ?? "" };
             var result = new PreflightCoordinator(ManufacturingRules.Load()).Analyze(path, selection, mode);
@@ -107,11 +110,12 @@ internal sealed class CompanionService
 
     public async Task<PluginOpenResult> OpenAsync(OpenRequest request)
     {
-        var preflight = Analyze(request);
+        var preflight = Analyze(request, out var sanitizedSvg);
         if (!preflight.CanSend) throw new InvalidOperationException("PREFLIGHT_BLOCKED");
         var account = await AccountAsync();
+        if (!account.PluginAllowed) throw new InvalidOperationException("PRO_REQUIRED");
         var client = ClientMetadata.Create(request.Host, request.Platform, Architecture(), request.Locale ?? LocaleStore.Read(), null);
-        var body = new { svg = request.Svg, widthMm = request.WidthMm, heightMm = request.HeightMm, mode = preflight.Mode, fileName = request.FileName, client };
+        var body = new { svg = sanitizedSvg, widthMm = request.WidthMm, heightMm = request.HeightMm, mode = preflight.Mode, fileName = request.FileName, client };
         var import = await SendAsync<PluginImportStart>(HttpMethod.Post, "v1/imports", body, RequireToken());
         if (request.OpenBrowser) OpenBrowser(import.ImportUrl);
         return new PluginOpenResult { Account = account, Import = import };
