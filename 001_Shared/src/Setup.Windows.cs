@@ -69,6 +69,7 @@ namespace CYVERIA.Illustrator.Setup
             Directory.CreateDirectory(home);
             var companion = Path.Combine(home, "CYVERIA.Companion.exe");
             var zxp = Path.Combine(home, "CYVERIA-Illustrator.zxp");
+            StopCompanion(companion);
             ExtractResource("CYVERIA.Illustrator.Setup.Payload.CYVERIA.Companion.exe", companion);
             ExtractResource("CYVERIA.Illustrator.Setup.Payload.CYVERIA-Illustrator.zxp", zxp);
             if (!TryInstallWithExMan(zxp)) ExtractSignedExtension(zxp, ExtensionPath());
@@ -91,6 +92,9 @@ namespace CYVERIA.Illustrator.Setup
             var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view)) try { root.DeleteSubKeyTree(UninstallKey, false); } catch { }
             var home = InstallHome();
+            var companion = Path.Combine(home, "CYVERIA.Companion.exe");
+            StopCompanion(companion);
+            foreach (var file in new[] { companion, Path.Combine(home, "CYVERIA-Illustrator.zxp") }) if (File.Exists(file)) File.Delete(file);
             var setup = Assembly.GetExecutingAssembly().Location;
             if (IsInside(setup, home)) MoveFileEx(setup, null, 0x00000004);
             MoveFileEx(home, null, 0x00000004);
@@ -158,6 +162,23 @@ namespace CYVERIA.Illustrator.Setup
             }
             if (File.Exists(destination)) File.Delete(destination);
             File.Move(destination + ".new", destination);
+        }
+
+        private static void StopCompanion(string companion)
+        {
+            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(companion)))
+            {
+                using (process)
+                {
+                    try
+                    {
+                        if (!string.Equals(process.MainModule.FileName, companion, StringComparison.OrdinalIgnoreCase)) continue;
+                        process.Kill();
+                        process.WaitForExit(10000);
+                    }
+                    catch { }
+                }
+            }
         }
 
         private static void WriteLocale(string locale)

@@ -89,12 +89,22 @@ namespace CYVERIA.Illustrator.Setup.Tests
             using (var entry = root.OpenSubKey(UninstallKey)) Assert.Equal(_home, entry.GetValue("InstallLocation"));
             Assert.Equal("fr", LocaleStore.Read());
             Assert.Contains("\"status\":\"ok\"", Health());
+
+            using (var previous = Companion(companion))
+            {
+                InstallerEngine.Install("fr");
+                Assert.True(previous.HasExited);
+            }
+            Assert.Contains("\"status\":\"ok\"", Health());
         }
 
         [Fact]
         public void UninstallRemovesTheRegistrationAndDelaysTheFileDeletes()
         {
             InstallerEngine.Install("en");
+            Health();
+            var companion = Path.Combine(_home, "CYVERIA.Companion.exe");
+            var running = Companion(companion);
             var setup = Path.Combine(_home, "CYVERIA-Illustrator-Windows-Setup.exe");
             var log = Path.Combine(_root, "movefileex.log");
             var info = new ProcessStartInfo("mono", "\"" + setup + "\" /uninstall /quiet") { UseShellExecute = false };
@@ -105,6 +115,8 @@ namespace CYVERIA.Illustrator.Setup.Tests
                 Assert.Equal(0, process.ExitCode);
             }
             Assert.False(Directory.Exists(_extension));
+            Assert.True(running.HasExited);
+            Assert.False(File.Exists(companion) || File.Exists(Path.Combine(_home, "CYVERIA-Illustrator.zxp")));
             using (var run = Registry.CurrentUser.OpenSubKey(RunKey)) Assert.Null(run.GetValue("CYVERIA Companion"));
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) Assert.Null(root.OpenSubKey(UninstallKey));
             Assert.Equal(new[] { setup + "\t4", _home + "\t4" }, File.ReadAllLines(log));
@@ -123,6 +135,11 @@ namespace CYVERIA.Illustrator.Setup.Tests
                     Thread.Sleep(200);
                 }
             }
+        }
+
+        private static Process Companion(string path)
+        {
+            return Process.GetProcessesByName("CYVERIA.Companion").Single(process => process.MainModule.FileName == path);
         }
 
         private static IEnumerable<T> All<T>(Control parent) where T : Control
