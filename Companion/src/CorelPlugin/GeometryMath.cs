@@ -187,7 +187,7 @@ internal static class GeometryMath
 
         var t = Cross(wx, wy, x2, y2) / denom;
         var u = Cross(wx, wy, x1, y1) / denom;
-        if (t < -0.001 || t > 1.001 || u < -0.001 || u > 1.001)
+        if (t < -Epsilon || t > 1 + Epsilon || u < -Epsilon || u > 1 + Epsilon)
         {
             return false;
         }
@@ -207,17 +207,17 @@ internal static class GeometryMath
             return 0;
         }
 
-        var distance = PointSegmentDistance(a, c, d, out var pa);
-        var q = PointSegmentDistance(b, c, d, out var qb);
-        var r = PointSegmentDistance(c, a, b, out var s);
-        var t = PointSegmentDistance(d, a, b, out var bt);
+        var fromA = PointSegmentDistance(a, c, d, out var closestToA);
+        var fromB = PointSegmentDistance(b, c, d, out var closestToB);
+        var fromC = PointSegmentDistance(c, a, b, out var closestToC);
+        var fromD = PointSegmentDistance(d, a, b, out var closestToD);
 
-        var best = distance;
+        var best = fromA;
         onFirst = a;
-        onSecond = pa;
-        if (q < best) { best = q; onFirst = b; onSecond = qb; }
-        if (r < best) { best = r; onFirst = s; onSecond = c; }
-        if (t < best) { best = t; onFirst = bt; onSecond = d; }
+        onSecond = closestToA;
+        if (fromB < best) { best = fromB; onFirst = b; onSecond = closestToB; }
+        if (fromC < best) { best = fromC; onFirst = closestToC; onSecond = c; }
+        if (fromD < best) { best = fromD; onFirst = closestToD; onSecond = d; }
         return best;
     }
 

@@ -132,7 +132,7 @@ namespace CYVERIA.CorelPlugin
                     GeometryPoint point;
                     bool touching;
                     if (!GeometryMath.SegmentIntersection(a.Points[i], a.Points[(i + 1) % a.Points.Count], b.Points[j], b.Points[(j + 1) % b.Points.Count], out point, out touching)) continue;
-                    GeometryMath.AddUnique(result, point, 0.001);
+                    GeometryMath.AddUnique(result, point, GeometryMath.Epsilon);
                     if (!touching) onlyTouching = false;
                 }
             }
@@ -150,13 +150,13 @@ namespace CYVERIA.CorelPlugin
             {
                 for (var j = 0; j < countB; j++)
                 {
-                    GeometryPoint x, y;
-                    var distance = GeometryMath.SegmentDistance(a.Points[i], a.Points[(i + 1) % a.Points.Count], b.Points[j], b.Points[(j + 1) % b.Points.Count], out x, out y);
+                    GeometryPoint onSegmentA, onSegmentB;
+                    var distance = GeometryMath.SegmentDistance(a.Points[i], a.Points[(i + 1) % a.Points.Count], b.Points[j], b.Points[(j + 1) % b.Points.Count], out onSegmentA, out onSegmentB);
                     if (distance >= minimum) continue;
                     minimum = distance;
-                    onA = x;
-                    onB = y;
-                    if (distance <= 0.001) return 0;
+                    onA = onSegmentA;
+                    onB = onSegmentB;
+                    if (distance <= GeometryMath.Epsilon) return 0;
                 }
             }
             return minimum;

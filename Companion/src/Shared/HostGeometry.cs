@@ -163,15 +163,15 @@ namespace CYVERIA.Shared
 
         private static double SignedArea(IList<ValbenorNode> nodes)
         {
-            double carry = 0;
+            double area = 0;
             for (int index = 0; index < nodes.Count; index++)
             {
                 ValbenorNode current = nodes[index];
                 ValbenorNode next = nodes[(index + 1) % nodes.Count];
-                carry += current.XMm * next.YMm - next.XMm * current.YMm;
+                area += current.XMm * next.YMm - next.XMm * current.YMm;
             }
 
-            return carry / 2.0;
+            return area / 2.0;
         }
 
         private static void Extend(ValbenorBounds bounds, ValbenorNode node, ref bool initialized)
