@@ -194,8 +194,8 @@ namespace CYVERIA.Illustrator.Setup
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             using (var key = root.CreateSubKey(UninstallKey))
             {
-                key.SetValue("DisplayName", "CYVERIA for Adobe Illustrator — Windows");
-                key.SetValue("DisplayVersion", "1.020");
+                key.SetValue("DisplayName", PluginVersion.IllustratorWindowsProductName);
+                key.SetValue("DisplayVersion", PluginVersion.Display);
                 key.SetValue("Publisher", "CYVERIA");
                 key.SetValue("InstallLocation", home);
                 key.SetValue("DisplayIcon", setup + ",0");
@@ -295,22 +295,22 @@ namespace CYVERIA.Illustrator.Setup
                 Application.DoEvents();
                 InstallerEngine.Install(locale);
                 status.Text = Localizer.Get(locale, "illustratorInstaller.completed");
-                MessageBox.Show(status.Text, "CYVERIA for Adobe Illustrator — Windows", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(status.Text, PluginVersion.IllustratorWindowsProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Close();
             }
             catch (Exception error)
             {
                 status.Text = Localizer.Get(locale, "illustratorInstaller.failed");
-                MessageBox.Show(status.Text + "\n\n" + error.Message, "CYVERIA for Adobe Illustrator — Windows", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(status.Text + "\n\n" + error.Message, PluginVersion.IllustratorWindowsProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 install.Enabled = true;
             }
         }
 
         private void ApplyLocale()
         {
-            Text = Localizer.Get(locale, "illustratorInstaller.windowTitle") + " · V1.01";
-            product.Text = "CYVERIA for Adobe Illustrator — Windows";
-            version.Text = "V1.01";
+            Text = Localizer.Get(locale, "illustratorInstaller.windowTitle") + " · V" + PluginVersion.MarketingVersion;
+            product.Text = PluginVersion.IllustratorWindowsProductName;
+            version.Text = "V" + PluginVersion.MarketingVersion;
             title.Text = Localizer.Get(locale, "installer.title");
             description.Text = Localizer.Get(locale, "illustratorInstaller.description");
             detected.Text = Localizer.Get(locale, "illustratorInstaller.detected");
@@ -352,7 +352,7 @@ namespace CYVERIA.Illustrator.Setup
                 if (uninstall)
                 {
                     InstallerEngine.Uninstall();
-                    if (!quiet) MessageBox.Show("CYVERIA was uninstalled. User settings and secure credentials were preserved.", "CYVERIA for Adobe Illustrator — Windows", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    if (!quiet) MessageBox.Show("CYVERIA was uninstalled. User settings and secure credentials were preserved.", PluginVersion.IllustratorWindowsProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
                 Application.EnableVisualStyles();
@@ -361,7 +361,7 @@ namespace CYVERIA.Illustrator.Setup
             }
             catch (Exception error)
             {
-                if (!quiet) MessageBox.Show(error.Message, "CYVERIA for Adobe Illustrator — Windows", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (!quiet) MessageBox.Show(error.Message, PluginVersion.IllustratorWindowsProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.ExitCode = 1;
             }
         }

@@ -18,7 +18,7 @@ namespace CYVERIA.Shared
                 Architecture = architecture,
                 Locale = locale,
                 HostVersion = hostVersion,
-                PluginVersion = "1.01"
+                PluginVersion = Shared.PluginVersion.MarketingVersion
             };
         }
     }
