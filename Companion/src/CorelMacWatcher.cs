@@ -65,9 +65,7 @@ internal sealed class CorelMacWatcher
                         cancellationToken
                     );
                     CorelMarksScript.Write(result, Path.Combine(outbox, "CYVERIA Apply Preflight Marks.js"));
-                    var json = JsonSerializer.Serialize(result, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
-                    using var preflightJson = JsonDocument.Parse(json);
-                    if (preflightJson.RootElement.GetProperty("canSend").GetBoolean())
+                    if (result.CanSend)
                     {
                         try
                         {

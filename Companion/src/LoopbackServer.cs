@@ -83,7 +83,7 @@ internal sealed class LoopbackServer
             if (matched == sentinel.Length) break;
         }
         if (matched != sentinel.Length) throw new InvalidDataException("HEADERS_TOO_LARGE");
-        var lines = Encoding.ASCII.GetString(headerBuffer.ToArray(), 0, checked((int)headerBuffer.Length - 4)).Split("\r\n");
+        var lines = Encoding.ASCII.GetString(headerBuffer.ToArray(), 0, checked((int)headerBuffer.Length - sentinel.Length)).Split("\r\n");
         var requestLine = lines.FirstOrDefault() ?? throw new InvalidDataException("EMPTY_REQUEST");
         var parts = requestLine.Split(' ');
         if (parts.Length < 2) throw new InvalidDataException("INVALID_REQUEST");
@@ -100,9 +100,9 @@ internal sealed class LoopbackServer
         var offset = 0;
         while (offset < length)
         {
-            var value = await stream.ReadAsync(body.AsMemory(offset, length - offset));
-            if (value == 0) throw new EndOfStreamException();
-            offset += value;
+            var read = await stream.ReadAsync(body.AsMemory(offset, length - offset));
+            if (read == 0) throw new EndOfStreamException();
+            offset += read;
         }
         return new HttpRequest(parts[0].ToUpperInvariant(), parts[1].Split('?')[0], headers, body);
     }

@@ -39,7 +39,7 @@ namespace CYVERIA.CorelPlugin
                 if (node.ParentNode != null) node.ParentNode.RemoveChild(node);
             }
 
-            foreach (var element in document.SelectNodes("//*").Cast<XmlNode>().OfType<XmlElement>())
+            foreach (var element in document.SelectNodes("//*").OfType<XmlElement>())
             {
                 foreach (var attribute in element.Attributes.Cast<XmlAttribute>().ToList())
                 {
