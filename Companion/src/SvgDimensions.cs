@@ -16,7 +16,7 @@ internal static class SvgDimensions
 
     private static double ReadMillimeters(string svg, string name)
     {
-        var match = Regex.Match(svg ?? "", "\\b" + name + "\\s*=\\s*[\"'](?<value>[0-9.]+)(?<unit>mm|cm|in|pt|px)?[\"']", RegexOptions.IgnoreCase);
+        var match = Regex.Match(svg ?? "", "(?<![\\w-])" + name + "\\s*=\\s*[\"'](?<value>[0-9.]+)(?<unit>mm|cm|in|pt|px)?[\"']", RegexOptions.IgnoreCase);
         return match.Success && double.TryParse(match.Groups["value"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             ? UnitConverter.ToMillimeters(value, string.IsNullOrWhiteSpace(match.Groups["unit"].Value) ? "px" : match.Groups["unit"].Value)
             : 0;

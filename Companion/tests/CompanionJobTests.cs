@@ -122,7 +122,7 @@ public sealed class CompanionJobTests(CompanionFixture companion)
     {
         await companion.SendAsync(HttpMethod.Post, "/v1/logout");
         var bridge = Path.Combine(companion.Home, "Library", "Application Support", "CYVERIA", "Bridge");
-        await File.WriteAllTextAsync(Path.Combine(bridge, "inbox", "cyveria-box-1.svg"), OpenPath);
+        await File.WriteAllTextAsync(Path.Combine(bridge, "inbox", "cyveria-box-1.svg"), OpenPath.Replace("<svg ", "<svg stroke-width='1' "));
         var marks = Path.Combine(bridge, "outbox", "CYVERIA Apply Preflight Marks.js");
         await CompanionFixture.WaitUntilAsync(() => File.Exists(marks));
         using var latest = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(bridge, "outbox", "latest-box.json")));
