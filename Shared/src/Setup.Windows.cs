@@ -106,8 +106,7 @@ namespace CYVERIA.Illustrator.Setup
             if (executable == null) return false;
             using (var process = Process.Start(new ProcessStartInfo(executable, "--install \"" + zxp + "\"") { UseShellExecute = false, CreateNoWindow = true }))
             {
-                process.WaitForExit(120000);
-                return process.ExitCode == 0;
+                return process.WaitForExit(120000) && process.ExitCode == 0;
             }
         }
 

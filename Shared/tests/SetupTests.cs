@@ -80,7 +80,13 @@ namespace CYVERIA.Illustrator.Setup.Tests
                 running.WaitForExit();
             }
 
+            // An extension manager that outlasts its two minutes leaves the install to the extraction.
+            var exman = Path.Combine(_root, "Adobe", "CEP", "ExManCmd.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exman));
+            File.WriteAllText(exman, "#!/bin/sh\nsleep 130\n");
+            Run("chmod", "+x \"" + exman + "\"");
             InstallerEngine.Install("fr");
+            File.Delete(exman);
             var companion = Path.Combine(_home, "CYVERIA.Companion.exe");
             Assert.True(File.Exists(Path.Combine(_home, "CYVERIA-Illustrator.zxp")) && File.Exists(Path.Combine(_home, "CYVERIA-Illustrator-Windows-Setup.exe")));
             Assert.True(File.Exists(Path.Combine(_extension, "CSXS", "manifest.xml")));
